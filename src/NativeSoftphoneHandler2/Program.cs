@@ -22,7 +22,7 @@ namespace NativeSoftphoneHandler2
         public static readonly string version = "2.3.0";
         public static readonly string sVersion = "NativeSoftphone version " + version;
 
-        public static readonly String SentryProject = "https://PUBLIC_KEY@sentry.io/PROJECT_ID";
+        public static readonly String SentryProject = Environment.GetEnvironmentVariable("SENTRY_DSN") ?? "https://PUBLIC_KEY@sentry.io/PROJECT_ID";
         public static string SentryUser = "";
         /// <summary>
         /// Events read Program.SentryUser only when they are sent, so a later "sentry user" command
@@ -300,31 +300,31 @@ namespace NativeSoftphoneHandler2
                                 // The level prefix is optional and defaults to Info. For example,
                                 // "sentry error crash\nstack" gives level Error, message "crash"
                                 // and data "stack".
-                                s = s.Replace("sentry ", "");
+                                s = s.Substring("sentry ".Length);
                                 if (s.StartsWith("info "))
                                 {
                                     level = ErrorLevel.Info;
-                                    s = s.Replace("info ", "");
+                                    s = s.Substring("info ".Length);
                                 }
                                 else if (s.StartsWith("error "))
                                 {
                                     level = ErrorLevel.Error;
-                                    s = s.Replace("error ", "");
+                                    s = s.Substring("error ".Length);
                                 }
                                 else if (s.StartsWith("debug "))
                                 {
                                     level = ErrorLevel.Debug;
-                                    s = s.Replace("debug ", "");
+                                    s = s.Substring("debug ".Length);
                                 }
                                 else if (s.StartsWith("warning "))
                                 {
                                     level = ErrorLevel.Warning;
-                                    s = s.Replace("warning ", "");
+                                    s = s.Substring("warning ".Length);
                                 }
                                 else if (s.StartsWith("fatal "))
                                 {
                                     level = ErrorLevel.Fatal;
-                                    s = s.Replace("fatal ", "");
+                                    s = s.Substring("fatal ".Length);
                                 }
 
                                 // The program log is attached only to single-line reports. A
@@ -349,7 +349,7 @@ namespace NativeSoftphoneHandler2
                                 if (s.Contains("\n"))
                                 {
                                     String message = s.Substring(0, s.IndexOf("\n")).Trim();
-                                    String data = s.Replace(message, "").Trim();
+                                    String data = s.Substring(s.IndexOf("\n")).Trim();
                                     var ev = new SentryEvent(message);
                                     ev.Level = level;
                                     SentryLog(ev, data);

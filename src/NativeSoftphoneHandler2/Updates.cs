@@ -10,7 +10,7 @@ namespace NativeSoftphoneHandler2
 {
     internal class Updates
     {
-        public static string distribution = "https://distribution.updates.example/releases/ns2/updates/" + (Program.isUNIX ? "osx/" : "win/");
+        public static string distribution = (Environment.GetEnvironmentVariable("NS2_UPDATES_URL") ?? "https://distribution.updates.example/releases/ns2/updates/") + (Program.isUNIX ? "osx/" : "win/");
         public static string versionfile = "version.txt";
 
         public static string latest_win_client = "85a1ea35e9e078574495fa853b9873dd";

@@ -5,7 +5,7 @@ namespace NSCommon.Update
 {
     internal enum InstallMode
     {
-        UserInstall = 0,
+        UserOnlyInstall = 0,
         SystemInstall = 1
     }
 
