@@ -123,7 +123,6 @@ namespace NativeSoftphoneHandler2.Tests
         public Child StartSoftphone()
         {
             if (!File.Exists(PathOf("NativeSoftphone"))) File.Copy("/usr/bin/baresip", PathOf("NativeSoftphone"));
-            Process.Start("chmod", "a+x " + PathOf("NativeSoftphone")).WaitForExit();
             return new Child(PathOf("NativeSoftphone"), "-f .", Folder);
         }
 
