@@ -30,58 +30,60 @@ namespace NativeSoftphoneHandler2.Tests
         [Fact]
         public void UpdateCheckDownloadsWhatIsMissingAndReportsFailure()
         {
-            string files = Path.Combine(Path.GetTempPath(), "ns2files-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(files, "osx"));
-            string[] names = { "libswscale.5.dylib", "busy.wav", "notfound.wav", "error.wav", "config", "Info.plist", "NativeSoftphone" };
-            foreach (string name in names) File.WriteAllText(Path.Combine(files, "osx", name), "served " + name);
-
-            string url, dsn;
-            using (var fileServer = Installed.StartFileServer(files, out url))
-            using (var sentry = Installed.StartSentryServer(out dsn))
             using (var app = new Installed(updated: false))
-            using (var handler = app.StartHandler("--pipe", "NS2_UPDATES_URL=" + url, "SENTRY_DSN=" + dsn))
             {
-                handler.WaitFor("failed update");
-                sentry.WaitFor("message=\"failed update\"");
-                string[] paths = { "lib/libswscale.5.dylib", "sounds/busy.wav", "sounds/notfound.wav", "sounds/error.wav", "config", "../Info.plist", "NativeSoftphone" };
-                for (int i = 0; i < names.Length; i++)
+                string files = Path.Combine(app.Root, "files");
+                Directory.CreateDirectory(Path.Combine(files, "osx"));
+                string[] names = { "libswscale.5.dylib", "busy.wav", "notfound.wav", "error.wav", "config", "Info.plist", "NativeSoftphone" };
+                foreach (string name in names) File.WriteAllText(Path.Combine(files, "osx", name), "served " + name);
+
+                string url, dsn;
+                using (var fileServer = Installed.StartFileServer(files, out url))
+                using (var sentry = Installed.StartSentryServer(out dsn))
+                using (var handler = app.StartHandler("--pipe", "NS2_UPDATES_URL=" + url, "SENTRY_DSN=" + dsn))
                 {
-                    Assert.Equal("served " + names[i], File.ReadAllText(app.PathOf(paths[i])));
+                    handler.WaitFor("failed update");
+                    sentry.WaitFor("message=\"failed update\"");
+                    string[] paths = { "lib/libswscale.5.dylib", "sounds/busy.wav", "sounds/notfound.wav", "sounds/error.wav", "config", "../Info.plist", "NativeSoftphone" };
+                    for (int i = 0; i < names.Length; i++)
+                    {
+                        Assert.Equal("served " + names[i], File.ReadAllText(app.PathOf(paths[i])));
+                    }
+                    WaitUntilExecutable(app.PathOf("NativeSoftphone"));
+                    Assert.False(File.Exists(app.PathOf("version.txt")));
+                    handler.Send("handler terminate");
+                    Assert.True(handler.Exited());
                 }
-                WaitUntilExecutable(app.PathOf("NativeSoftphone"));
-                Assert.False(File.Exists(app.PathOf("version.txt")));
-                handler.Send("handler terminate");
-                Assert.True(handler.Exited());
             }
-            Directory.Delete(files, true);
         }
 
         [Fact]
         public void HandlerUpdateReplacesTheBinaryAndKeepsThePrevious()
         {
-            string files = Path.Combine(Path.GetTempPath(), "ns2files-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(files);
-            File.WriteAllText(Path.Combine(files, "handler"), "#!/bin/sh\necho new handler\n");
-
-            string url;
-            using (var fileServer = Installed.StartFileServer(files, out url))
             using (var app = new Installed())
-            using (var handler = app.StartHandler())
             {
-                byte[] current = File.ReadAllBytes(app.PathOf("NativeSoftphoneHandler2"));
-                handler.Send("handler update " + url + "missing?v=1");
-                handler.WaitFor("handler update: failed");
-                Assert.True(current.SequenceEqual(File.ReadAllBytes(app.PathOf("NativeSoftphoneHandler2"))));
+                string files = Path.Combine(app.Root, "files");
+                Directory.CreateDirectory(files);
+                File.WriteAllText(Path.Combine(files, "handler"), "#!/bin/sh\necho new handler\n");
 
-                handler.Send("handler update " + url + "handler?v=1");
-                handler.WaitFor("handler update: complete!");
-                Assert.Equal("#!/bin/sh\necho new handler\n", File.ReadAllText(app.PathOf("NativeSoftphoneHandler2")));
-                Assert.True(current.SequenceEqual(File.ReadAllBytes(app.PathOf("previous_NativeSoftphoneHandler2"))));
-                WaitUntilExecutable(app.PathOf("NativeSoftphoneHandler2"));
-                handler.Send("handler terminate");
-                Assert.True(handler.Exited());
+                string url;
+                using (var fileServer = Installed.StartFileServer(files, out url))
+                using (var handler = app.StartHandler())
+                {
+                    byte[] current = File.ReadAllBytes(app.PathOf("NativeSoftphoneHandler2"));
+                    handler.Send("handler update " + url + "missing?v=1");
+                    handler.WaitFor("handler update: failed");
+                    Assert.True(current.SequenceEqual(File.ReadAllBytes(app.PathOf("NativeSoftphoneHandler2"))));
+
+                    handler.Send("handler update " + url + "handler?v=1");
+                    handler.WaitFor("handler update: complete!");
+                    Assert.Equal("#!/bin/sh\necho new handler\n", File.ReadAllText(app.PathOf("NativeSoftphoneHandler2")));
+                    Assert.True(current.SequenceEqual(File.ReadAllBytes(app.PathOf("previous_NativeSoftphoneHandler2"))));
+                    WaitUntilExecutable(app.PathOf("NativeSoftphoneHandler2"));
+                    handler.Send("handler terminate");
+                    Assert.True(handler.Exited());
+                }
             }
-            Directory.Delete(files, true);
         }
 
         [Fact]
