@@ -119,11 +119,14 @@ namespace NativeSoftphoneHandler2.Tests
 
         /// <summary>
         /// The softphone host: Debian's baresip copied as NativeSoftphone, started with -f . here.
+        /// Returned once it is ready, so that the handler finds it by name.
         /// </summary>
         public Child StartSoftphone()
         {
             if (!File.Exists(PathOf("NativeSoftphone"))) File.Copy("/usr/bin/baresip", PathOf("NativeSoftphone"));
-            return new Child(PathOf("NativeSoftphone"), "-f .", Folder);
+            var softphone = new Child(PathOf("NativeSoftphone"), "-f .", Folder);
+            softphone.WaitFor("baresip is ready");
+            return softphone;
         }
 
         public static int FreePort()
