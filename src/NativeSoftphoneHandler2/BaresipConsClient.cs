@@ -94,12 +94,9 @@ namespace NativeSoftphoneHandler2
         {
             if (tcpClient != null)
             {
-                if (tcpClient.Connected)
+                lock (tcpClient)
                 {
-                    lock (tcpClient)
-                    {
-                        tcpClient.Close();
-                    }
+                    tcpClient.Close();
                 }
                 tcpClient = null;
             }

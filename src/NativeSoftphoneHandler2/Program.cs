@@ -239,7 +239,8 @@ namespace NativeSoftphoneHandler2
             while (true)
             {
                 String s = Console.ReadLine();
-                if (s == null) continue;
+                // stdin was closed: the websocket connection ended.
+                if (s == null) s = "exit";
                 switch (s)
                 {
                     case "disconnect":
@@ -283,7 +284,7 @@ namespace NativeSoftphoneHandler2
                         Updates.HandlerUpdate(s.Replace("handler update ", ""));
                         break;
                     case String str when str.StartsWith("sentry user"):
-                        s = s.Replace("sentry user ", "");
+                        s = s.Substring("sentry user".Length).Trim();
                         SentryUser = s;
                         break;
                     // Sent on its own thread so that the network call never blocks reading the
@@ -664,8 +665,9 @@ namespace NativeSoftphoneHandler2
         }
 
         /// <summary>
-        /// Repeats until a lookup finds no process with the name. Kill errors are ignored. Each
-        /// round sleeps 100 ms, so even a call with nothing to kill takes at least that long.
+        /// Repeats until a lookup finds no process with the name that it can kill. A process that
+        /// refuses to be killed is left running. Each round sleeps 100 ms, so even a call with
+        /// nothing to kill takes at least that long.
         /// </summary>
         static public void KillAllProcesses(String processname)
         {
@@ -678,9 +680,9 @@ namespace NativeSoftphoneHandler2
                     try
                     {
                         p.Kill();
+                        nothingfound = false;
                     }
                     catch (Exception e) {}
-                    nothingfound = false;
                 }
                 System.Threading.Thread.Sleep(100);
             }

@@ -276,7 +276,10 @@ namespace NativeSoftphoneHandler2
 
             if (makeExcutable && Program.isUNIX)
             {
-                Process.Start("/bin/chmod", "a+x \"" + file + "\"");
+                using (Process chmod = Process.Start("/bin/chmod", "a+x \"" + file + "\""))
+                {
+                    chmod.WaitForExit();
+                }
             }
         }
 
@@ -335,7 +338,10 @@ namespace NativeSoftphoneHandler2
 
                     if (Program.isUNIX)
                     {
-                        Process.Start("/bin/chmod", "a+x \"" + exe_name + "\"");
+                        using (Process chmod = Process.Start("/bin/chmod", "a+x \"" + exe_name + "\""))
+                        {
+                            chmod.WaitForExit();
+                        }
                     }
 
                     Logger.WriteLine("handler update: complete!", "HandlerMain");

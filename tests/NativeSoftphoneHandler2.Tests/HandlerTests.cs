@@ -27,6 +27,20 @@ namespace NativeSoftphoneHandler2.Tests
         }
 
         [Fact]
+        public void ClosedStdinEndsTheHandler()
+        {
+            using (var app = new Installed())
+            using (var handler = app.StartHandler())
+            {
+                handler.WaitFor("check updates");
+                // websocketd closes stdin when the websocket connection ends.
+                handler.Process.StandardInput.Close();
+                Assert.True(handler.Exited());
+                Assert.Equal(0, handler.Process.ExitCode);
+            }
+        }
+
+        [Fact]
         public void UnknownFirstArgumentExitsAtOnce()
         {
             using (var app = new Installed())

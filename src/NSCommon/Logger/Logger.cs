@@ -93,7 +93,7 @@ namespace NSCommon.Logger
             Console.Write(message);
             if(fileSource != null)
             {
-                Log(message, fileSource, args);
+                Log(message, fileSource);
             }
         }
 
@@ -108,7 +108,7 @@ namespace NSCommon.Logger
 
             if(fileSource != null)
             {
-                Log(message, fileSource, args);
+                Log(message, fileSource);
             }
         }
 
@@ -201,7 +201,10 @@ namespace NSCommon.Logger
             while (true)
             {
                 // Set only while idle, which is what Flush waits for.
-                waiting.Set();
+                lock (queue)
+                {
+                    if (queue.Count == 0) waiting.Set();
+                }
                 // WaitAny returns the lowest signalled index, so pending items are drained before
                 // terminate is honoured.
                 if (WaitHandle.WaitAny(new WaitHandle[] { hasNewItems, terminate }) == 1)
@@ -243,6 +246,7 @@ namespace NSCommon.Logger
             lock (queue)
             {
                 queue.Enqueue(logMessage);
+                waiting.Reset();
             }
 
             hasNewItems.Set();
