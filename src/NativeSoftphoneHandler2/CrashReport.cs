@@ -159,13 +159,13 @@ namespace NativeSoftphoneHandler2
             }
 
             // send to sentry
-            var sentryEvent2 = new SentryEvent(sentryMessage + "\n\n" + content);
-            sentryEvent2.Level = ErrorLevel.Fatal;
+            var sentryEvent = new SentryEvent(sentryMessage + "\n\n" + content);
+            sentryEvent.Level = ErrorLevel.Fatal;
 
             Logger.WriteLine("uploading to sentry...");
             // The stack goes in the event message, and the stack plus the last 100 program log
             // lines are passed alongside.
-            Program.SentryLog(sentryEvent2, content + "\n" + programLogContent);
+            Program.SentryLog(sentryEvent, content + "\n" + programLogContent);
             Logger.WriteLine("...done");
 
             // handle old windows crash report file:

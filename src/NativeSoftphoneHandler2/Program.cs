@@ -674,8 +674,8 @@ namespace NativeSoftphoneHandler2
             bool nothingfound = false; ;
             while (!nothingfound) {
                 nothingfound = true; ;
-                Process[] processesHandler = Process.GetProcessesByName(processname);
-                foreach (Process p in processesHandler)
+                Process[] processes = Process.GetProcessesByName(processname);
+                foreach (Process p in processes)
                 {
                     try
                     {

@@ -292,7 +292,7 @@ namespace NativeSoftphoneHandler2
             {
                 string executable = "nsh_tmp.exe";
                 string exe_name = Program.MyFilename + (Program.isUNIX ? "" : ".exe");
-                string exe_name_new = "previous_" + exe_name;
+                string exe_name_previous = "previous_" + exe_name;
 
                 if (Program.isUNIX)
                 {
@@ -327,12 +327,12 @@ namespace NativeSoftphoneHandler2
                         Logger.Log("Exception trying to get file versions during handler update", "HandlerUpdate");
                     }
 
-                    if (File.Exists(exe_name_new))
+                    if (File.Exists(exe_name_previous))
                     {
-                        File.Delete(exe_name_new);
+                        File.Delete(exe_name_previous);
                     }
 
-                    File.Move(exe_name, exe_name_new);
+                    File.Move(exe_name, exe_name_previous);
 
                     File.Move(executable, exe_name);
 
