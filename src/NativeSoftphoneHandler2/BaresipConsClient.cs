@@ -98,7 +98,6 @@ namespace NativeSoftphoneHandler2
                 {
                     tcpClient.Close();
                 }
-                tcpClient = null;
             }
             tcpClient = null;
         }

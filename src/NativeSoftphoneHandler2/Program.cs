@@ -509,7 +509,7 @@ namespace NativeSoftphoneHandler2
                 UseShellExecute = false;
             }
 
-            Process p = Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 UseShellExecute = UseShellExecute,
                 FileName = exe,
@@ -671,9 +671,9 @@ namespace NativeSoftphoneHandler2
         /// </summary>
         static public void KillAllProcesses(String processname)
         {
-            bool nothingfound = false; ;
+            bool nothingfound = false;
             while (!nothingfound) {
-                nothingfound = true; ;
+                nothingfound = true;
                 Process[] processes = Process.GetProcessesByName(processname);
                 foreach (Process p in processes)
                 {

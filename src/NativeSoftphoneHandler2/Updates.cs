@@ -21,8 +21,6 @@ namespace NativeSoftphoneHandler2
 
         public static void CheckUpdates()
         {
-            bool didUpdate = false;
-
             try
             {
                 Logger.WriteLine("check updates", "HandlerUpdates");
@@ -31,8 +29,7 @@ namespace NativeSoftphoneHandler2
                 for (int i = 0; i < 2; i++)
                 {
                     if (
-                        !(didUpdate |
-                            Check207() |
+                        !(Check207() |
                             Check210() |
                             Check221() |
                             Check230() |

@@ -187,7 +187,6 @@ namespace NSCommon.Logger
         public ThreadedLogger(string logfile, object writeLock)
         {
             this.writeLock = writeLock;
-            FileInfo log = new FileInfo(logfile);
             LogFile = logfile;
             loggingThread = new Thread(ProcessQueue);
             // A background thread doesn't keep the process alive, so messages still queued at exit

@@ -108,8 +108,6 @@ namespace NSCommon.Update
                 {
                     // Blocks the calling thread until the installer process exits.
                     process.WaitForExit();
-
-                    int retval = process.ExitCode;
                 }
             }
             catch (Exception e)
